@@ -39,7 +39,7 @@ namespace ConsoleApplication1
             for (i = 0; i <= loopTo; i++)
                 Console.WriteLine(AOBFound[i]);
             if (AOBFound.Count == 1)
-                System.Diagnostics.Process.Start("http://" + AOBFound[0]);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://" + AOBFound[0]) { UseShellExecute = true });
             Console.WriteLine("DONE");
             Console.Read();
         }
