@@ -2,8 +2,8 @@
 # Stand-in for a home LAN with an AOB system on it, made of network namespaces (needs root).
 # Usage: stubs/testlan.sh CMD ARGS...  runs CMD inside the scanner's namespace, then tears the LAN down
 # and exits with CMD's status.
-#   scanner (aobscan): lo up (127.0.0.1/8), scan0 10.99.0.1/24 with a default route via 10.99.0.254,
-#                      scan1 10.98.0.1/16 with no gateway
+#   scanner (aobscan): lo up (127.0.0.1/8), scan0 10.99.0.1/24 with default routes via 10.99.0.254
+#                      and IPv6 fe80::1, scan1 10.98.0.1/16 with no gateway
 #   LAN (aoblan):      10.99.0.254 the gateway, 10.99.0.2 the AOB device (serves stubs/aob),
 #                      10.99.0.3 a web server with no /AOB, 10.99.0.4 answering ping only
 set -u
@@ -31,6 +31,7 @@ ip -n $scan addr add 10.98.0.1/16 dev scan1
 ip -n $scan link set scan0 up
 ip -n $scan link set scan1 up
 ip -n $scan route add default via 10.99.0.254
+ip -n $scan -6 route add default via fe80::1 dev scan0
 for host in 254 2 3 4; do ip -n $lan addr add 10.99.0.$host/24 dev lan0; done
 ip -n $lan link set lo up
 ip -n $lan link set lan0 up

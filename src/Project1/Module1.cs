@@ -28,7 +28,8 @@ namespace ConsoleApplication1
             GetAllIP();
             if (NetworkCount > 1)
                 Console.WriteLine("Multiple Network Found. Auto-selecting network " + highPossibility + ".\r\nSelected gateway: " + SystemGateWay[highPossibility] + ".");
-            pingAllIPsInSubnet(highPossibility);
+            if (NetworkCount > 0)
+                pingAllIPsInSubnet(highPossibility);
             Console.WriteLine("IP Scanning Done.");
             results.Sort();
             Console.WriteLine("The following IPs respond to ping");
@@ -84,7 +85,7 @@ namespace ConsoleApplication1
             try
             {
                 request = (System.Net.WebRequest)NewLateBinding.LateGet(null, typeof(System.Net.WebRequest), "Create", new object[] { "http://" + ip + "/AOB" }, null, null, null);
-                System.Net.WebResponse response = request.GetResponse();
+                using System.Net.WebResponse response = request.GetResponse();
                 Console.WriteLine("AOB System Found on " + ip);
                 lock (AOBFound)
                     AOBFound.Add(ip);
@@ -208,7 +209,8 @@ namespace ConsoleApplication1
                                     var ipProperties = adapter.GetIPProperties();
                                     foreach (var gateway in ipProperties.GatewayAddresses)
                                     {
-                                        SystemGateWay.Add(gateway.Address.ToString());
+                                        if (gateway.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && SystemGateWay.Count <= NetworkCount)
+                                            SystemGateWay.Add(gateway.Address.ToString());
                                     }
                                     // First DNS
                                     if (ipProperties.DnsAddresses.Count > 0)
@@ -219,6 +221,8 @@ namespace ConsoleApplication1
                         }
                     }
                     Console.WriteLine("IPv4: " + IPv4[NetworkCount]);
+                    if (SubnetMask.Count <= NetworkCount)
+                        SubnetMask.Add("N/A");
                     Console.WriteLine("Subnet Mask: " + SubnetMask[NetworkCount]);
                     if (SystemGateWay.Count <= NetworkCount)
                         SystemGateWay.Add("N/A"); // Sometimes (i.e. ICS Mode) there will be no gateway.
