@@ -84,7 +84,7 @@ namespace ConsoleApplication1
             System.Net.WebRequest request;
             try
             {
-                request = (System.Net.WebRequest)NewLateBinding.LateGet(null, typeof(System.Net.WebRequest), "Create", new object[] { "http://" + ip + "/AOB" }, null, null, null);
+                request = System.Net.WebRequest.Create("http://" + ip + "/AOB");
                 using System.Net.WebResponse response = request.GetResponse();
                 Console.WriteLine("AOB System Found on " + ip);
                 lock (AOBFound)
@@ -190,9 +190,8 @@ namespace ConsoleApplication1
         public static void GetAllIP()
         {
             HostName.Add(System.Net.Dns.GetHostName());
-            foreach (object entry in System.Net.Dns.GetHostEntry(Conversions.ToString(HostName[NetworkCount])).AddressList)
+            foreach (object ip in System.Net.Dns.GetHostEntry(Conversions.ToString(HostName[NetworkCount])).AddressList)
             {
-                object ip = entry;
                 if (Operators.ConditionalCompareObjectEqual(NewLateBinding.LateGet(ip, null, "AddressFamily", new object[] { }, null, null, null), System.Net.Sockets.AddressFamily.InterNetwork, false))
                 {
                     IPv4.Add(ip.ToString());
