@@ -11,7 +11,7 @@ namespace Project1.Tests
     // Run only inside the test LAN: stubs/testlan.sh dotnet test --no-build tests/Project1.Tests
     public class Module1Tests
     {
-        // One run of the built program, standard input closed, shared by the tests of jobs 1 to 4.
+        // One run of the built program, standard input closed, shared by the tests that read its output.
         static readonly Lazy<string> Output = new Lazy<string>(() =>
         {
             RequireTestLan();
@@ -40,7 +40,7 @@ namespace Project1.Tests
         }
 
         [Fact]
-        public void Job1_ListsTheNetworksAndSelectsTheOneWithAGateway()
+        public void Main_ListsTheNetworksAndSelectsTheOneWithAGateway()
         {
             Assert.Contains("IPv4: 10.99.0.1\nSubnet Mask: 255.255.255.0\nGateway: 10.99.0.254\n", Output.Value);
             Assert.Contains("IPv4: 10.98.0.1\nSubnet Mask: 255.255.0.0\nGateway: N/A\n", Output.Value);
@@ -48,7 +48,7 @@ namespace Project1.Tests
         }
 
         [Fact]
-        public void Job2_SweepCollectsTheHostsThatAnswerPingSorted()
+        public void Main_SweepCollectsTheHostsThatAnswerPingSorted()
         {
             const string prefix = "Starting AOB connection on : ";
             var started = Output.Value.Split('\n').Where(line => line.StartsWith(prefix)).Select(line => line.Substring(prefix.Length));
@@ -56,7 +56,7 @@ namespace Project1.Tests
         }
 
         [Fact]
-        public void Job3_FindsTheAobSystem()
+        public void Main_FindsTheAobSystem()
         {
             Assert.Contains("AOB System Found on 10.99.0.2\n", Output.Value);
             Assert.Contains("AOB not found on ip: 10.99.0.3\n", Output.Value);
@@ -65,7 +65,7 @@ namespace Project1.Tests
         }
 
         [Fact]
-        public void Job4_OpensTheOneAobSystemInTheBrowser()
+        public void Main_OpensTheOneAobSystemInTheBrowser()
         {
             Assert.Contains("opened http://10.99.0.2\n", Output.Value);
             Assert.Contains("DONE\n", Output.Value);
